@@ -1,3 +1,4 @@
+using HarmonyLib;
 using Mafi;
 using Mafi.Collections;
 using Mafi.Core;
@@ -277,6 +278,82 @@ public sealed class DualThresholdSlider : UiComponent {
 
     private static int Clamp(int value, int minimum, int maximum) =>
         Math.Max(minimum, Math.Min(maximum, value));
+}
+
+public sealed class SmartFlarePanel : UiComponent {
+    private readonly Machine m_flare;
+    private readonly VisualElement m_storages = new VisualElement();
+
+    public SmartFlarePanel(Machine flare) : base(new VisualElement()) {
+        m_flare = flare;
+        var settings = FlareSettingsManager.GetSettings(flare);
+        var slider = new DualThresholdSlider(settings.MinThresholdPercent, settings.MaxThresholdPercent);
+        slider.ValuesChanged += (minimum, maximum) => FlareSettingsManager.SetThresholds(flare, minimum, maximum);
+        RootElement.Add(new Label("Tankfüllstand in %: Fackel aus / Fackel an"));
+        RootElement.Add(slider.RootElement);
+        RootElement.Add(m_storages);
+        ShowStorages();
+    }
+
+    private void ShowStorages() {
+        m_storages.Clear();
+
+        foreach (var storage in FluidStorageFinder.FindNearbyLiquidStorages(m_flare)) {
+            var button = new Button(() => {
+                FlareSettingsManager.SelectStorage(m_flare, storage);
+                ShowStorages();
+            });
+            button.text = FluidStorageFinder.StorageTitle(storage) + ": " + FluidStorageFinder.SizeName(storage) +
+                          " Tank, " + FluidStorageFinder.DisplayName(storage);
+            m_storages.Add(button);
+        }
+        if (m_storages.Children().Count == 0)
+            m_storages.Add(new Label("Kein Flüssigkeitstank in Reichweite."));
+
+        var selected = FlareSettingsManager.GetSelectedStorage(m_flare);
+        if (selected != null)
+            m_storages.Add(new Label("Gewählt: " + FluidStorageFinder.StorageTitle(selected) +
+                (FluidStorageFinder.AreOnSameFluidNetwork(m_flare, selected)
+                    ? " (mit der Fackel verbunden)"
+                    : " (nicht mit der Fackel verbunden)")));
+    }
+}
+
+public static class SmartFlareInspectorPatch {
+    public static void Apply(Harmony harmony) =>
+        harmony.Patch(AccessTools.Method(typeof(MachineInspector), nameof(MachineInspector.SetEntity)),
+            postfix: new HarmonyMethod(typeof(SmartFlareInspectorPatch), nameof(ShowPanel)));
+
+    private static void ShowPanel(MachineInspector __instance, Machine machine) {
+        if (SmartFlareControlPatch.IsFlare(machine))
+            __instance.RootElement.Add(new SmartFlarePanel(machine).RootElement);
+    }
+}
+
+[HarmonyPatch(typeof(Machine), nameof(Machine.SimUpdate))]
+public static class SmartFlareControlPatch {
+    private const int PipeNetworkRecheckTicks = 60;
+
+    public static bool IsFlare(Machine machine) => machine.Prototype.Id.Contains("Flare");
+
+    private static void Postfix(Machine __instance) {
+        if (!IsFlare(__instance)) return;
+        var storage = FlareSettingsManager.GetSelectedStorage(__instance);
+        if (storage == null) return;
+
+        var settings = FlareSettingsManager.GetSettings(__instance);
+        if (settings.PipeNetworkRecheckCountdown > 0) {
+            settings.PipeNetworkRecheckCountdown--;
+        } else {
+            settings.IsPipeNetworkValid = FluidStorageFinder.AreOnSameFluidNetwork(__instance, storage);
+            settings.PipeNetworkRecheckCountdown = PipeNetworkRecheckTicks;
+        }
+        if (!settings.IsPipeNetworkValid) return;
+
+        float fillPercent = 100f * storage.CurrentQuantity / storage.Capacity;
+        if (fillPercent >= settings.MaxThresholdPercent) __instance.IsPaused = false;
+        else if (fillPercent <= settings.MinThresholdPercent) __instance.IsPaused = true;
+    }
 }
 
 public sealed class SmartFlareMod : IMod, IDisposable {
