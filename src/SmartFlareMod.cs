@@ -16,6 +16,7 @@ using Mafi.Core.Products;
 using Mafi.Unity.UiToolkit.Component;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -307,7 +308,7 @@ public sealed class SmartFlarePanel : UiComponent {
                           " Tank, " + FluidStorageFinder.DisplayName(storage);
             m_storages.Add(button);
         }
-        if (m_storages.Children().Count == 0)
+        if (!m_storages.Children().Any())
             m_storages.Add(new Label("Kein Flüssigkeitstank in Reichweite."));
 
         var selected = FlareSettingsManager.GetSelectedStorage(m_flare);

@@ -33,7 +33,7 @@ public class VisualElement(string? className = null) {
     private readonly Dictionary<Type, Delegate?> m_callbacks = new Dictionary<Type, Delegate?>();
 
     public Style style { get; } = new Style();
-    public IReadOnlyList<VisualElement> Children() => m_children;
+    public IEnumerable<VisualElement> Children() => m_children;
     public void Add(VisualElement child) => m_children.Add(child);
     public void Clear() => m_children.Clear();
 
