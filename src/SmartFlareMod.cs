@@ -189,8 +189,7 @@ public static class FluidStorageFinder {
             : storage.DefaultTitle.ToString();
 
     private static bool HaveSameProductKind(IoPort first, IoPort second) {
-        var firstType = first.ShapePrototype.AllowedProductType;
-        return firstType.Equals(second.ShapePrototype.AllowedProductType);
+        return first.ShapePrototype.AllowedProductType.Equals(second.ShapePrototype.AllowedProductType);
     }
 }
 
