@@ -123,10 +123,10 @@ public static class FlareSettingsManager {
         var entries = new List<string>(s_settings.Count);
         foreach (var pair in s_settings) {
             var settings = pair.Value;
-            entries.Add(pair.Key.ToString() + "|" +
-                        settings.MinThresholdPercent.ToString() + "|" +
-                        settings.MaxThresholdPercent.ToString() + "|" +
-                        settings.SelectedStorageId.ToString());
+            entries.Add(pair.Key + "|" +
+                        settings.MinThresholdPercent + "|" +
+                        settings.MaxThresholdPercent + "|" +
+                        settings.SelectedStorageId);
         }
         return string.Join(";", entries);
     }
