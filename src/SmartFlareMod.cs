@@ -372,7 +372,7 @@ public sealed class SmartFlareMod : IMod, IDisposable {
     public void RegisterPrototypes(ProtoRegistrator registrator) { }
 
     public void EarlyInit(DependencyResolver resolver) {
-        var harmony = new HarmonyLib.Harmony("com.ralsaren.smartflaremod");
+        var harmony = new Harmony("com.ralsaren.smartflaremod");
         SmartFlareInspectorPatch.Apply(harmony);
         harmony.PatchAll();
         Log.Info("[SmartFlare] Mod und UI-Patch geladen.");
